@@ -34,13 +34,13 @@ public static class SubtitleFile
     {
         var list = new List<SubtitleSegment>();
         var blocks = File.ReadAllText(path, Encoding.UTF8)
-            .Replace("\r\n", "\n").Split("\n\n", StringSplitOptions.RemoveEmptyEntries);
+            .Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
         foreach (var b in blocks)
         {
             var lines = b.Split('\n');
             int ti = Array.FindIndex(lines, l => l.Contains("-->"));
             if (ti < 0) continue;
-            var t = lines[ti].Split("-->");
+            var t = lines[ti].Split(new[] { "-->" }, StringSplitOptions.None);
             list.Add(new SubtitleSegment
             {
                 StartSec = SubtitleSegment.ParseTime(t[0]),

@@ -49,7 +49,7 @@ public sealed class EdgeTtsNarrator : INarrator
                 File.Delete(tempMp3);
                 return code == 0 && File.Exists(outWav) ? outWav : null;
             }
-            File.Move(tempMp3, outWav, overwrite: true);
+            File.Delete(outWav); File.Move(tempMp3, outWav);
             return File.Exists(outWav) ? outWav : null;
         }
         catch { return null; }

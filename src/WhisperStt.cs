@@ -116,7 +116,7 @@ public static class WhisperStt
         p.OutputDataReceived += (_, e) => { if (e.Data != null) sb.AppendLine(e.Data); };
         p.BeginErrorReadLine();
         p.BeginOutputReadLine();
-        await p.WaitForExitAsync();
+        await Task.Run(p.WaitForExit);
         return (p.ExitCode, sb.ToString());
     }
 

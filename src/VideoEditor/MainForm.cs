@@ -432,7 +432,7 @@ public sealed class MainForm : Form
         _lblStatus.Text = "Generate narasi TTS…";
         _btnTts.Enabled = false;
         var narr = await NarrationBuilder.BuildAsync(_segs, _narrator, Path.Combine(
-            Path.GetDirectoryName(_videoPath) ?? AppContext.BaseDirectory,
+            (_videoPath.Length > 0 ? Path.GetDirectoryName(_videoPath) : null) ?? AppContext.BaseDirectory,
             Path.GetFileNameWithoutExtension(_videoPath) + "-ave"));
         _narr = narr;
         var okCount = narr.Count(n => n.wav != null);
