@@ -76,9 +76,10 @@ public class JobTests
     }
 
     [Fact]
-    public void LayarEditTambahSetAkhirDanHapusSegmen()
+    public void LayarEditTambahSetAkhirHapusSegmenDanBukaProyek()
     {
-        var video = Media.Video(Media.NewDir(), "one");
+        var dir = Media.NewDir();
+        var video = Media.Video(dir, "one");
         using var form = new MainForm();
         form.Show();
         T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
@@ -89,7 +90,7 @@ public class JobTests
             Assert.True(done());
         }
 
-        typeof(MainForm).GetMethod("LoadVideo", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { video });
+        typeof(MainForm).GetMethod("LoadVideo", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { video, true });
         Until(() => Field<Button>("_btnAddSeg").Enabled);
 
         Field<Button>("_btnAddSeg").PerformClick();
@@ -105,5 +106,24 @@ public class JobTests
 
         grid.ContextMenuStrip.Items[0].PerformClick();
         Until(() => grid.Rows.Count == 0);
+
+        // Segmen proyek tetap dipakai walau ada .srt lama di samping videonya.
+        File.WriteAllText(Path.ChangeExtension(video, ".srt"), "1\n00:00:00,000 --> 00:00:01,000\nlama\n");
+        var proj = Path.Combine(dir, "p.ave.json");
+        SubtitleFile.SaveProject(proj, video, Media.Segments());
+        var dialog = new System.Windows.Forms.Timer { Interval = 300 };
+        dialog.Tick += (_, _) =>
+        {
+            var open = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+            if (open == null) return;
+            dialog.Stop();
+            open.ActiveControl.Text = proj;
+            open.AcceptButton.PerformClick();
+        };
+        dialog.Start();
+        Field<Label>("_lblStatus").Text = "";
+        Field<Button>("_btnOpenProj").PerformClick();
+        Until(() => Field<Label>("_lblStatus").Text.StartsWith("Video: "));
+        Assert.Equal(new[] { "halo semua", "sampai jumpa" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[3].Value));
     }
 }

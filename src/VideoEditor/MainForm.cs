@@ -231,14 +231,14 @@ public sealed class MainForm : Form
         LoadVideo(dlg.FileName);
     }
 
-    private async void LoadVideo(string path)
+    private async void LoadVideo(string path, bool muatSrt = true)
     {
         _videoPath = path;
-        _web.CoreWebView2.Navigate(new Uri(path).AbsoluteUri);
+        _web.CoreWebView2?.Navigate(new Uri(path).AbsoluteUri);
         _duration = 0;
         for (int i = 0; i < 30 && _duration <= 0; i++) { await Task.Delay(300); _duration = await WebNumberAsync("v.duration"); }
         _srtPath = Path.ChangeExtension(path, ".srt");
-        if (File.Exists(_srtPath)) { _segs.Clear(); _segs.AddRange(SubtitleFile.LoadSrt(_srtPath)); }
+        if (muatSrt && File.Exists(_srtPath)) { _segs.Clear(); _segs.AddRange(SubtitleFile.LoadSrt(_srtPath)); }
         RefreshGrid(); EnableEditing(true);
         _lblStatus.Text = $"Video: {Path.GetFileName(path)} — {_duration:0.0} detik. Klik + SEGMEN @ POSISI saat diputar.";
     }
@@ -418,7 +418,7 @@ public sealed class MainForm : Form
         var (video, segs) = SubtitleFile.LoadProject(dlg.FileName);
         _segs.Clear(); _segs.AddRange(segs);
         RefreshGrid();
-        if (!string.IsNullOrEmpty(video) && File.Exists(video)) LoadVideo(video);
+        if (!string.IsNullOrEmpty(video) && File.Exists(video)) LoadVideo(video, false);
         else EnableEditing(true);
         _btnTts.Enabled = _segs.Count > 0;
     }
