@@ -36,9 +36,9 @@ public sealed class EdgeTtsNarrator : INarrator
             // Sintesis dulu ke file MP3 sementara, lalu konversi ke WAV PCM
             // 16-bit 44,1 kHz dengan ffmpeg. Kalau ffmpeg tidak ada, MP3
             // mentah dipindah saja ke path tujuan.
-            var construct = new Communicate(text, voice);
+            var communicate = new Communicate(text, voice);
             var tempMp3 = Path.ChangeExtension(outWav, ".temp.mp3");
-            await construct.SaveAsync(tempMp3);
+            await communicate.SaveAsync(tempMp3);
             if (!File.Exists(tempMp3)) return null;
 
             var ffmpeg = FfmpegUtil.Find();
