@@ -43,7 +43,7 @@ public sealed class MainForm : Form
     private Color _subColor = Color.White;
     private readonly System.Windows.Forms.Timer _poll = new() { Interval = 300 };
     private readonly List<SubtitleSegment> _segs = new();
-    private List<(string Label, string File)> _models = new();
+    private List<(string Display, string Path)> _models = new();
     private double _duration;
     private string _videoPath = "", _srtPath = "";
     private INarrator _narrator = new SystemSpeechNarrator();
@@ -258,7 +258,7 @@ public sealed class MainForm : Form
         int prev = _cmbModel.SelectedIndex;
         var lastText = _cmbModel.SelectedItem as string;
         _cmbModel.Items.Clear();
-        foreach (var m in _models) _cmbModel.Items.Add(m.Label);
+        foreach (var m in _models) _cmbModel.Items.Add(m.Display);
         if (_models.Count == 0)
         {
             _cmbModel.Items.Add("(belum ada model)");
@@ -267,7 +267,7 @@ public sealed class MainForm : Form
             return;
         }
         int sel = 0;
-        if (lastText != null) sel = Math.Max(0, _models.FindIndex(m => m.Label == lastText));
+        if (lastText != null) sel = Math.Max(0, _models.FindIndex(m => m.Display == lastText));
         else if (prev > 0 && prev < _models.Count) sel = prev;
         _cmbModel.SelectedIndex = sel;
         _lblSttHint.Text = WhisperStt.FindCli() == null
@@ -281,7 +281,7 @@ public sealed class MainForm : Form
         if (_models.Count == 0) { IsiModelWhisper(); return; }
         var cli = WhisperStt.FindCli();
         if (cli == null) { _lblStatus.Text = "whisper-cli.exe tidak ditemukan — pasang di folder tools\\whisper."; return; }
-        string model = _models[Math.Max(0, _cmbModel.SelectedIndex)].File;
+        string model = _models[Math.Max(0, _cmbModel.SelectedIndex)].Path;
         if (_segs.Count > 0 &&
             MessageBox.Show(this,
                 $"Auto subtitle akan MENGGANTI {_segs.Count} segmen yang sudah ada.\n\nYA = lanjutkan (sebelumnya klik SIMPAN .SRT bila segmen lama masih perlu).\nTIDAK = batal.",
