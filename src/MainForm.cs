@@ -476,9 +476,9 @@ public sealed class MainForm : Form
         string font = (_cmbFont.Text ?? "Arial").Replace("'", "");
         string size = ((int)_numSize.Value).ToString(CultureInfo.InvariantCulture);
         string primary = $"&H00{_subColor.B:X2}{_subColor.G:X2}{_subColor.R:X2}";
-        string lightOutline = "&H00000000";
+        string blackOutline = "&H00000000";
         string style = $"FontName={font},FontSize={size},PrimaryColour={primary}," +
-                       $"OutlineColour={lightOutline},BorderStyle=1,Outline=2,Shadow=0";
+                       $"OutlineColour={blackOutline},BorderStyle=1,Outline=2,Shadow=0";
         return "subtitles=filename='" +
                srtPath.Replace("\\", "/").Replace(":", "\\:") +
                "':force_style='" + style + "'";
