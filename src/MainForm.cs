@@ -431,11 +431,10 @@ public sealed class MainForm : Form
         if (_segs.Count == 0) return;
         _lblStatus.Text = "Generate narasi TTS…";
         _btnTts.Enabled = false;
-        var narr = await NarrationBuilder.BuildAsync(_segs, _narrator, Path.Combine(
+        _narr = await NarrationBuilder.BuildAsync(_segs, _narrator, Path.Combine(
             (_videoPath.Length > 0 ? Path.GetDirectoryName(_videoPath) : null) ?? AppContext.BaseDirectory,
             Path.GetFileNameWithoutExtension(_videoPath) + "-ave"));
-        _narr = narr;
-        var okCount = narr.Count(n => n.wav != null);
+        var okCount = _narr.Count(n => n.wav != null);
         _lblStatus.Text = $"Narasi: {okCount}/{_narr.Count} segmen berhasil.";
         _btnBurnNarr.Enabled = okCount > 0;
         _btnTts.Enabled = true;
