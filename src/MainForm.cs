@@ -58,12 +58,10 @@ public sealed class MainForm : Form
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(8, 6, 8, 0) };
         foreach (var b in new[] { _btnOpen, _btnOpenProj, _btnSaveProj, _btnLoadSrt, _btnSrt })
         { StyleBtn(b); top.Controls.Add(b); }
-        var sep1 = new Label { Text = "  |  ", AutoSize = true, Margin = new Padding(6, 8, 0, 0) };
-        top.Controls.Add(sep1);
+        top.Controls.Add(new Label { Text = "  |  ", AutoSize = true, Margin = new Padding(6, 8, 0, 0) });
         foreach (var b in new[] { _btnPlay, _btnAddSeg })
         { StyleBtn(b); top.Controls.Add(b); }
-        var durLbl = new Label { Text = "durasi(s):", AutoSize = true, Margin = new Padding(10, 8, 2, 0) };
-        top.Controls.Add(durLbl);
+        top.Controls.Add(new Label { Text = "durasi(s):", AutoSize = true, Margin = new Padding(10, 8, 2, 0) });
         _numDur.Margin = new Padding(0, 4, 6, 0);
         top.Controls.Add(_numDur);
         foreach (var b in new[] { _btnSetStart, _btnSetEnd })
@@ -77,17 +75,17 @@ public sealed class MainForm : Form
 
         var bar2 = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 38, Padding = new Padding(8, 4, 8, 0) };
         foreach (var b in new[] { _btnBurn, _btnTts, _btnBurnNarr }) { StyleBtn(b); bar2.Controls.Add(b); }
-        var nl = new Label { Text = "Narator:", AutoSize = true, Margin = new Padding(12, 8, 4, 0) }; bar2.Controls.Add(nl);
+        bar2.Controls.Add(new Label { Text = "Narator:", AutoSize = true, Margin = new Padding(12, 8, 4, 0) });
         _cmbNarrator.Items.Add("Windows TTS (offline)"); _cmbNarrator.Items.Add("Edge TTS (online)");
         _cmbNarrator.SelectedIndex = 0;
         _cmbNarrator.SelectedIndexChanged += (_, _) => SwitchNarrator();
         bar2.Controls.Add(_cmbNarrator);
-        var vl = new Label { Text = "Suara:", AutoSize = true, Margin = new Padding(12, 8, 4, 0) }; bar2.Controls.Add(vl);
+        bar2.Controls.Add(new Label { Text = "Suara:", AutoSize = true, Margin = new Padding(12, 8, 4, 0) });
         bar2.Controls.Add(_cmbVoice);
         foreach (var v in _narrator.Voices) _cmbVoice.Items.Add(v);
         if (_cmbVoice.Items.Count > 0) _cmbVoice.SelectedIndex = 0;
         _cmbVoice.SelectedIndexChanged += (_, _) => _narrator.SelectVoice(_cmbVoice.Text);
-        var fl = new Label { Text = "Font:", AutoSize = true, Margin = new Padding(14, 8, 4, 0) }; bar2.Controls.Add(fl);
+        bar2.Controls.Add(new Label { Text = "Font:", AutoSize = true, Margin = new Padding(14, 8, 4, 0) });
         foreach (var f in FontFamily.Families) _cmbFont.Items.Add(f.Name);
         _cmbFont.SelectedItem = "Arial"; if (_cmbFont.SelectedIndex < 0 && _cmbFont.Items.Count > 0) _cmbFont.SelectedIndex = 0;
         bar2.Controls.Add(_cmbFont);
